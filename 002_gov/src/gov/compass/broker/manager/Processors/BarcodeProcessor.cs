@@ -1,0 +1,323 @@
+using NLog;
+using System;
+using System.Collections.Generic;
+using System.IO.Ports;
+using System.Threading;
+using System.Xml;
+using BarcodeParser;
+
+namespace gov.compass.broker.manager.Processors
+{
+	/// <summary>
+	/// Queues barcode requests from the broker and drives a serial scanner for each one, raising
+	/// DataReceived with the parsed result.
+	/// </summary>
+	public class BarcodeProcessor: IProcessor
+	{
+		private static readonly Logger myLog = LogManager.GetCurrentClassLogger();
+
+		public event BarcodeScannedEventHandler DataReceived;
+		public delegate void BarcodeScannedEventHandler(object sender, BarcodeScannedEventArgs e);
+		
+		/// <summary>
+		/// Static and manual-reset: once Set it stays signalled and is never Reset here, so later
+		/// ScanData calls do not wait.
+		/// </summary>
+		static ManualResetEvent myEvent = new ManualResetEvent(false);
+
+		/// <summary>
+		/// ScannerPort_DataReceived is never attached to this port's DataReceived here, so scanned
+		/// data only arrives if it is hooked up elsewhere.
+		/// </summary>
+		private SerialPort ScannerPort = new SerialPort();
+		private String BarcodeString = null;
+		private delBarcodeInfo retBarcodeInfoEvent = null;
+		private int myPortNumber;
+		static BarcodeProcessor myProcessor; 
+		
+		//Queue thread stuff
+		Thread myQueueThread;
+		bool myQueueThreadLoop;
+		Queue<string> myMessageQueue;
+		object myQueueSyncRoot = new object();
+		AutoResetEvent myQueueEvent;
+		String myCurrentMessage;
+
+
+		/// <summary>
+		/// Opens the scanner port, sends the activate command, then blocks until a scan completes
+		/// and myEvent is set.
+		/// </summary>
+		public void ScanData(int PortNumber)
+		{
+			BarcodeString = null;
+
+			OpenPort(PortNumber);
+
+			myEvent.WaitOne();
+
+		}
+
+		private void OpenPort(int PortNumber)
+		{
+			try
+			{
+				// Port is closed first because PortName cannot be changed while the port is open.
+				ScannerPort.Close();
+			}
+			catch (Exception)
+			{
+			}
+
+			ScannerPort.PortName = "COM" + PortNumber.ToString();
+
+			// Open, discard and activate failures are all ignored, so ScanData can then wait on
+			// myEvent with no scan coming.
+			try
+			{
+				ScannerPort.Open();
+
+				ScannerPort.DiscardInBuffer();
+
+				ActivateScanner();
+			}
+			catch (Exception)
+			{
+			}
+
+
+		}
+
+		public void ClosePort(int PortNumber)
+		{
+			try
+			{
+				ScannerPort.Close();
+			}
+			catch (Exception)
+			{
+			}
+
+			ScannerPort.PortName = "COM" + PortNumber.ToString();
+
+			try
+			{
+				ScannerPort.Close();
+				ScannerPort.DiscardInBuffer();
+			}
+			catch (Exception)
+			{
+			}
+
+
+		}
+
+
+		private void ActivateScanner()
+		{
+
+			// Writes the decimal text "303" to the scanner as the activation command.
+			String Message = System.Convert.ToString(303);
+			ScannerPort.Write(Message);
+
+
+		}
+
+
+		/// <summary>
+		/// Adds each chunk to BarcodeString and, once no more bytes are waiting, hands the whole
+		/// string on, releases ScanData and closes the port.
+		/// </summary>
+		private void ScannerPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
+		{
+			string data = ScannerPort.ReadExisting();
+
+			BarcodeString = BarcodeString + data;
+
+			// More bytes pending means the scan is still arriving; the next DataReceived call
+			// keeps appending.
+			if (ScannerPort.BytesToRead > 0)
+               return;
+
+			try
+			{
+				if (retBarcodeInfoEvent != null)  //the data is done. 
+					retBarcodeInfoEvent(BarcodeString);
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				//If we reach here, it read the entire data, so leave. 
+				myEvent.Set();
+
+				ScannerPort.Close();
+			}
+
+		}
+		
+		/// <summary>
+		/// Picks the parser by whether the current broker message text contains "Vehicle" or
+		/// "Person"; anything else sends an empty dataset with ScanType.Unknown.
+		/// </summary>
+		private void BarcodeScanned(string BarcodeData)
+		{
+			dsBarcode BarcodeDS = new dsBarcode();
+
+			ScanType scanType = ScanType.Unknown;
+
+			if (myCurrentMessage.Contains("Vehicle"))
+			{
+				BarcodeDS.Vehicle.Merge(ParseVehicle(BarcodeData));
+				scanType = ScanType.Vehicle;
+			}
+			else if (myCurrentMessage.Contains("Person"))
+			{
+				BarcodeDS.Person.Merge(ParsePerson(BarcodeData));
+				scanType = ScanType.Person;
+			}
+
+			OnDataReceived(BarcodeDS, scanType);
+		}
+
+		#region Events
+
+		protected virtual void OnDataReceived(dsBarcode ScanData, ScanType Type_Of_Scan)
+		{
+			BarcodeScannedEventArgs myArgs = new BarcodeScannedEventArgs();
+
+
+			myArgs.BarcodeData = ScanData;
+			myArgs.ScanType = Type_Of_Scan;
+
+			// Throws NullReferenceException when no handler is subscribed to DataReceived.
+			DataReceived(this, myArgs);
+
+		}
+
+		public static dsBarcode.PersonDataTable ParsePerson(string BarcodeData)
+		{
+			clsBarcode Barcode = new clsBarcode();
+			return Barcode.ParsePerson(BarcodeData);
+		}
+		
+
+		public static dsBarcode.VehicleDataTable ParseVehicle(string BarcodeData)
+		{
+			clsBarcode Barcode = new clsBarcode();
+			return Barcode.ParseVehicle(BarcodeData);
+		}
+
+
+
+		#endregion BarcodeParser interaction
+
+
+		#region IProcessor
+		/// <summary>
+		/// Busy loop with no wait: it spins on the lock while myQueueThreadLoop is true. ScanData
+		/// runs while the lock is held, so ProcessMessage blocks until the scan finishes.
+		/// </summary>
+		private void Run()
+		{
+			while (myQueueThreadLoop)
+			{
+				lock (myQueueSyncRoot)
+				{
+					// Dequeues only when myCurrentMessage is already non-null; it starts null and
+					// is set only here.
+					if (myMessageQueue.Count > 0 && myCurrentMessage != null)
+					{
+						myCurrentMessage = myMessageQueue.Dequeue();
+						if (myCurrentMessage != null)
+						{
+							ScanData(myPortNumber);	
+						}
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Reads the scanner COM port number from Settings.config, then starts the background queue
+		/// thread. int.Parse throws on a missing or non-numeric value, before the thread starts.
+		/// </summary>
+		public void Start()
+		{
+			string configLocation = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\CoMPASS\manager\Settings.config";
+
+			//Read settings from config file (could put static definition in Processor class)
+			//Read comm port
+			XmlDocument xD = new XmlDocument();
+			xD.Load(configLocation);
+
+			myPortNumber = int.Parse(xD.SelectSingleNode("/settings/BarcodeScannerPort").InnerText);
+
+			//add event to process what is scanned
+			this.retBarcodeInfo += new delBarcodeInfo(BarcodeScanned);
+
+			//Do queue stuff
+			myQueueThreadLoop = true;
+			myMessageQueue = new Queue<string>();
+			myQueueEvent = new AutoResetEvent(true);
+			myQueueThread = new Thread(this.Run);
+			// Background thread, so it does not keep the process alive once the foreground threads
+			// end.
+			myQueueThread.IsBackground = true;
+			myQueueThread.Start();
+
+		}
+
+		/// <summary>
+		/// Only clears the loop flag; an open port or a ScanData blocked on myEvent are left as
+		/// they are.
+		/// </summary>
+		public void Shutdown()
+		{
+			//stop the queue
+			myQueueThreadLoop = false;
+		}
+		
+		#endregion
+
+		#region IProcessor Members
+
+		/// <summary>
+		/// Throws NullReferenceException if called before Start has created the queue.
+		/// </summary>
+		public void ProcessMessage(string message)
+		{
+			lock (myQueueSyncRoot)
+			{
+				myMessageQueue.Enqueue(message);
+			}
+		}
+
+		#endregion
+
+		/// <summary>
+		/// Lazy singleton without locking; two threads racing could create two processors.
+		/// </summary>
+		public static BarcodeProcessor GetInstance()
+		{
+			if (myProcessor == null)
+				myProcessor = new BarcodeProcessor();
+
+			return myProcessor;
+		}
+
+		public delegate void delBarcodeInfo(string BarcodeData);
+		public event delBarcodeInfo retBarcodeInfo
+		{
+			add
+			{
+				this.retBarcodeInfoEvent += value;
+			}
+			remove
+			{
+				this.retBarcodeInfoEvent -= value;
+			}
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace gov.compass.broker.client.Messages
+{
+    public enum PersonSexCode
+    {
+        U, F, M
+    }
+}
