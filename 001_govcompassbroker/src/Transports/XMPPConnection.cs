@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Net.Sockets;
 using agsXMPP.Xml;
+using agsXMPP;
 using agsXMPP.Xml.Dom;
 using System.IO;
 
