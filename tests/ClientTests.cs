@@ -5,7 +5,6 @@ using System.Reflection;
 using agsXMPP.Xml.Dom;
 using gov.compass.broker.client;
 using gov.compass.broker.client.Messages;
-using Microsoft.Win32;
 using Xunit;
 
 namespace CompassTests
@@ -68,19 +67,11 @@ namespace CompassTests
             Assert.Equal("CompassManager", bcm.SystemName);
             Assert.True(Env.BrokerLogged("Adding system:compassmanager"));
 
-            int port = Env.BrokerPort;
-            Registry.LocalMachine.DeleteSubKeyTree(@"Software\CoMPASS\Broker");
-            try
+            Env.WithoutBroker(() =>
             {
                 Assert.False(bcm.Installed);
                 Assert.Throws<CoMPASSNotInstalledException>(() => bcm.Connect("CompassManager", ""));
-            }
-            finally
-            {
-                RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\CoMPASS\Broker");
-                key.SetValue("Port", port);
-                key.Flush();
-            }
+            });
         }
 
         [Fact]

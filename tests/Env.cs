@@ -52,6 +52,25 @@ namespace CompassTests
             get { return Convert.ToInt32(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\CoMPASS\Broker").GetValue("Port")); }
         }
 
+        /// <summary>
+        /// Runs the action with the broker's registry key removed, then puts it back.
+        /// </summary>
+        public static void WithoutBroker(Action action)
+        {
+            int port = BrokerPort;
+            Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"Software\CoMPASS\Broker");
+            try
+            {
+                action();
+            }
+            finally
+            {
+                RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\CoMPASS\Broker");
+                key.SetValue("Port", port);
+                key.Flush();
+            }
+        }
+
         public static bool BrokerLogged(string text, int seconds = 5)
         {
             return WaitUntil(() => myBrokerLog.GetEvents().Any(e => e.RenderedMessage.Contains(text)), seconds);
@@ -121,6 +140,17 @@ namespace CompassTests
         {
             return "<BrokerMessage xmlns='http://compass.gov/broker/1'><Metadata xmlns='http://niem.gov/niem/nga/2.0'>" +
                 "<SourceSystemName>tests</SourceSystemName></Metadata><" + service + ">" + content + "</" + service + "></BrokerMessage>";
+        }
+
+        /// <summary>
+        /// The manager's Settings.config: GPS on, of the type and port given, with the monitor's
+        /// seconds and the replicators' elements.
+        /// </summary>
+        public static string Settings(string gpsType, int gpsPort, string monitor, bool useBarcode, string replicators = "")
+        {
+            return "<settings><UseGPS>True</UseGPS><UseBarcode>" + useBarcode + "</UseBarcode><BarcodeScannerPort>9</BarcodeScannerPort>" +
+                "<GPSType>" + gpsType + "</GPSType><GPSPort>" + gpsPort + "</GPSPort><GPSMonitor>" + monitor + "</GPSMonitor>" +
+                "<GPSReplicator>" + replicators + "</GPSReplicator></settings>";
         }
 
         public static void SendUdp(int port, string text)

@@ -14,6 +14,7 @@ namespace gov.compass.broker.manager
             {
                 Console.WriteLine("Starting");
                 CompassProcessManager.Instance.Start();
+                Processors.GPSProcessor.Instance.DataReceived += Program_DataReceived;
                 // Checks myStopMe once a second; shutdown happens only after that flag becomes
                 // true.
                 while (!CompassProcessManager.Instance.myStopMe)

@@ -5,7 +5,6 @@ using NLog;
 
 namespace gov.compass.broker.manager.gps.listeners
 {
-    public delegate void ListenerErrorDelegate(string message);
     public delegate void ListenerDataReceivedDelegate(BaseListener listener, byte[] data);
 
     /// <summary>
