@@ -146,11 +146,13 @@ namespace gov.compass.broker.manager
 					//Subscribe to the GPS event
 					GPSProcessor.Instance.DataReceived += new GPSDataReceivedEventHandler(CompassManagerProcessor_GPSDataReceived);
 				}
-				// Only the node's presence is checked; barcode handling depends on the
-				// subscription made above, not on this flag.
+				// The same exact match as UseGPS; the barcode node is already subscribed to above.
 				if (xD.SelectSingleNode("/settings/UseBarcode").InnerText =="True")
 				{
-					//The nodes are already subscribed to. 
+					//Initialize the barcode processor
+					BarcodeProcessor.GetInstance().Start();
+					//Subscribe to the barcode event
+					BarcodeProcessor.GetInstance().DataReceived += new BarcodeProcessor.BarcodeScannedEventHandler(CompassManagerProcessor_BarcodeDataReceived);
 				}
 
 				// Replaces any thread left by an earlier Initialize so only one MainLoop runs.

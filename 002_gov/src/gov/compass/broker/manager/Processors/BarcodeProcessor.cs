@@ -26,8 +26,7 @@ namespace gov.compass.broker.manager.Processors
 		static ManualResetEvent myEvent = new ManualResetEvent(false);
 
 		/// <summary>
-		/// ScannerPort_DataReceived is never attached to this port's DataReceived here, so scanned
-		/// data only arrives if it is hooked up elsewhere.
+		/// Start attaches ScannerPort_DataReceived to this port's DataReceived.
 		/// </summary>
 		private SerialPort ScannerPort = new SerialPort();
 		private String BarcodeString = null;
@@ -225,9 +224,8 @@ namespace gov.compass.broker.manager.Processors
 			{
 				lock (myQueueSyncRoot)
 				{
-					// Dequeues only when myCurrentMessage is already non-null; it starts null and
-					// is set only here.
-					if (myMessageQueue.Count > 0 && myCurrentMessage != null)
+					// myCurrentMessage is set only here, and read by BarcodeScanned.
+					if (myMessageQueue.Count > 0)
 					{
 						myCurrentMessage = myMessageQueue.Dequeue();
 						if (myCurrentMessage != null)
@@ -256,6 +254,7 @@ namespace gov.compass.broker.manager.Processors
 
 			//add event to process what is scanned
 			this.retBarcodeInfo += new delBarcodeInfo(BarcodeScanned);
+			ScannerPort.DataReceived += new SerialDataReceivedEventHandler(ScannerPort_DataReceived);
 
 			//Do queue stuff
 			myQueueThreadLoop = true;
