@@ -103,8 +103,9 @@ namespace gov.compass.broker.manager
 
 		/// <summary>
 		/// Connects to the broker, subscribes to the barcode and GPS nodes, starts the GPS
-		/// processor when UseGPS is "True", and starts the keep-alive thread. Any exception is
-		/// logged and leaves the manager partly started.
+		/// processor when UseGPS is "True" and the barcode processor when UseBarcode is "True",
+		/// and starts the keep-alive thread. Any exception is logged and leaves the manager partly
+		/// started.
 		/// </summary>
 		private void Initialize()
 		{
