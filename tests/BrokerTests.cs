@@ -61,6 +61,17 @@ namespace CompassTests
                 ok.Send("<message to='b2wrong@broker.compass.gov'><body>hi</body></message>");
                 Assert.True(Env.BrokerLogged("Message dropped:b2ok b2wrong"));
                 Assert.Null(wrong.Next(e => e is Message, 1));
+
+                // A digest of the public stream id and the name alone, without the password.
+                Assert.Equal("error", wrong.Login("b2wrong", null, "").GetAttribute("type"));
+
+                // Neither the refused connection nor one that never logged in sends as anyone.
+                using (XmppClient none = new XmppClient(Env.BrokerPort))
+                {
+                    wrong.Send("<message to='b2ok@broker.compass.gov'><body>refused</body></message>");
+                    none.Send("<message to='b2ok@broker.compass.gov'><body>no login</body></message>");
+                    Assert.Null(ok.Next(e => e is Message, 2));
+                }
             }
         }
 
@@ -139,6 +150,15 @@ namespace CompassTests
                 error = p.Next(e => e.SelectSingleElement("error") != null);
                 Assert.Equal("502", error.SelectSingleElement("error").GetAttribute("code"));
                 Assert.Null(s1.NextEvent("/compass/license", 1));
+
+                // A message to the broker that holds no BrokerMessage, empty or with another child.
+                p.Send("<message to='broker@broker.compass.gov'/>");
+                Assert.NotNull(p.Next(e => e.SelectSingleElement("error") != null));
+                Assert.True(Env.BrokerLogged("Error processing message"));
+                p.Send("<message to='broker@broker.compass.gov'><body>b6</body></message>");
+                error = p.Next(e => e.SelectSingleElement("error") != null);
+                Assert.Equal("502", error.SelectSingleElement("error").GetAttribute("code"));
+                Assert.Null(error.SelectSingleElement("text"));
             }
         }
 
@@ -169,6 +189,16 @@ namespace CompassTests
                 p.Publish(License("b8"));
                 Assert.NotNull(s.NextEvent("/compass/license"));
                 Assert.Null(gone.NextEvent("/compass/license", 1));
+
+                // The end of a connection that a reconnect under the same name replaced.
+                using (XmppClient old = XmppClient.LoggedIn("b8again"))
+                using (XmppClient again = XmppClient.LoggedIn("b8again"))
+                {
+                    old.Send("</stream:stream>");
+                    Assert.False(Env.BrokerLogged("Disconnecting:b8again", 1));
+                    p.Send("<message to='b8again@broker.compass.gov'><body>still here</body></message>");
+                    Assert.Equal("still here", again.Next(e => e is Message).SelectSingleElement("body").Value);
+                }
             }
         }
     }

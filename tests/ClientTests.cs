@@ -19,7 +19,7 @@ namespace CompassTests
         private static BrokerConnectionManager Connected()
         {
             BrokerConnectionManager bcm = BrokerConnectionManager.GetInstance();
-            if (bcm.SystemName == null) bcm.Connect("CompassManager", "");
+            if (bcm.SystemName == null) bcm.Connect("CompassManager", Env.Password);
             return bcm;
         }
 
@@ -63,14 +63,14 @@ namespace CompassTests
         {
             BrokerConnectionManager bcm = BrokerConnectionManager.GetInstance();
             Assert.True(bcm.Installed);
-            bcm.Connect("CompassManager", "");
+            bcm.Connect("CompassManager", Env.Password);
             Assert.Equal("CompassManager", bcm.SystemName);
             Assert.True(Env.BrokerLogged("Adding system:compassmanager"));
 
             Env.WithoutBroker(() =>
             {
                 Assert.False(bcm.Installed);
-                Assert.Throws<CoMPASSNotInstalledException>(() => bcm.Connect("CompassManager", ""));
+                Assert.Throws<CoMPASSNotInstalledException>(() => bcm.Connect("CompassManager", Env.Password));
             });
         }
 

@@ -24,12 +24,17 @@ namespace CompassTests
     static class Env
     {
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        /// <summary>
+        /// The broker's password in every registry of the tests, and the manager's in their
+        /// settings; not the one that Settings.config ships with.
+        /// </summary>
+        public const string Password = "compass tests";
         private static readonly object myStartSyncRoot = new object();
         private static MemoryAppender myBrokerLog;
 
         /// <summary>
-        /// Starts the broker of this process as Program does, once, and waits until it listens on
-        /// the port of its registry key.
+        /// Starts the broker of this process as Program does, once, with the tests' password, and
+        /// waits until it listens on the port of its registry key.
         /// </summary>
         public static int StartBroker()
         {
@@ -37,6 +42,9 @@ namespace CompassTests
             {
                 if (myBrokerLog == null)
                 {
+                    RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\CoMPASS\Broker");
+                    key.SetValue("Password", Password);
+                    key.Flush();
                     BrokerManager.GetInstance();
                     myBrokerLog = new MemoryAppender();
                     ((log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository()).Root.AddAppender(myBrokerLog);
@@ -67,6 +75,7 @@ namespace CompassTests
             {
                 RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\CoMPASS\Broker");
                 key.SetValue("Port", port);
+                key.SetValue("Password", Password);
                 key.Flush();
             }
         }
@@ -120,8 +129,8 @@ namespace CompassTests
         }
 
         /// <summary>
-        /// A registry folder for a child program holding the broker's key, with the port value
-        /// when one is given.
+        /// A registry folder for a child program holding the broker's key, with the port and the
+        /// password when a port is given.
         /// </summary>
         public static string Registry(int? brokerPort)
         {
@@ -129,7 +138,7 @@ namespace CompassTests
             string key = Path.Combine(dir, "LocalMachine", "software", "compass", "broker");
             Directory.CreateDirectory(key);
             File.WriteAllText(Path.Combine(key, "values.xml"), brokerPort == null ? "<values></values>"
-                : "<values><value name=\"Port\" type=\"int\">" + brokerPort + "</value></values>");
+                : "<values><value name=\"Port\" type=\"int\">" + brokerPort + "</value><value name=\"Password\" type=\"string\">" + Password + "</value></values>");
             return dir;
         }
 
@@ -148,7 +157,7 @@ namespace CompassTests
         /// </summary>
         public static string Settings(string gpsType, int gpsPort, string monitor, bool useBarcode, string replicators = "")
         {
-            return "<settings><UseGPS>True</UseGPS><UseBarcode>" + useBarcode + "</UseBarcode><BarcodeScannerPort>9</BarcodeScannerPort>" +
+            return "<settings><BrokerPassword>" + Password + "</BrokerPassword><UseGPS>True</UseGPS><UseBarcode>" + useBarcode + "</UseBarcode><BarcodeScannerPort>9</BarcodeScannerPort>" +
                 "<GPSType>" + gpsType + "</GPSType><GPSPort>" + gpsPort + "</GPSPort><GPSMonitor>" + monitor + "</GPSMonitor>" +
                 "<GPSReplicator>" + replicators + "</GPSReplicator></settings>";
         }
@@ -171,18 +180,20 @@ namespace CompassTests
         private readonly Process myProcess;
         private readonly StringBuilder myOutput = new StringBuilder();
 
-        public Child(string exe, string args, string registry = null, string workDir = null)
-            : this("mono", "\"" + Path.Combine(Env.Bin, exe) + "\" " + args, registry, workDir, true)
+        public Child(string exe, string args, string registry = null, string workDir = null, string lang = null)
+            : this("mono", "\"" + Path.Combine(Env.Bin, exe) + "\" " + args, registry, workDir, true, lang)
         {
         }
 
-        public Child(string file, string args, string registry, string workDir, bool redirect)
+        public Child(string file, string args, string registry, string workDir, bool redirect, string lang = null)
         {
             ProcessStartInfo psi = new ProcessStartInfo(file, args);
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = psi.RedirectStandardError = redirect;
             psi.WorkingDirectory = workDir ?? Env.Bin;
             if (registry != null) psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+            psi.EnvironmentVariables["BROKER_PASSWORD"] = Env.Password;
+            if (lang != null) psi.EnvironmentVariables["LANG"] = lang;
             myProcess = new Process();
             myProcess.StartInfo = psi;
             myProcess.OutputDataReceived += (s, e) => { lock (myOutput) myOutput.AppendLine(e.Data); };
@@ -265,14 +276,14 @@ namespace CompassTests
         }
 
         /// <summary>
-        /// Sends the login with the digest that XMPPConnection checks, or the one given, in two
-        /// writes, and returns the answer.
+        /// Sends the login with the digest that XMPPConnection checks, made with the password
+        /// given, or the digest given, in two writes, and returns the answer.
         /// </summary>
-        public Element Login(string name, string digest = null)
+        public Element Login(string name, string digest = null, string password = Env.Password)
         {
             if (digest == null)
             {
-                byte[] hash = SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(myStreamId + name.ToLower() + name.Length));
+                byte[] hash = SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(myStreamId + name.ToLower() + name.Length + password));
                 digest = BitConverter.ToString(hash).Replace("-", "").ToLower();
             }
             Send("<iq type='set' id='auth'><query xmlns='jabber:iq:auth'><username>" + name);

@@ -71,7 +71,7 @@ namespace gov.compass.broker
         private bool myQueueThreadLoop;
 
         /// <summary>
-        /// Guards writes to mySystems; reads such as ContainsKey and the forwarding loops run
+        /// Guards writes to mySystems and the forwarding loops; reads such as ContainsKey run
         /// without taking it.
         /// </summary>
         protected object mySystemsSyncRoot = new object();
@@ -286,6 +286,7 @@ namespace gov.compass.broker
             //
             //Everything else goes to a system.
             //
+            lock (mySystemsSyncRoot)
             foreach (KeyValuePair<string, SystemInfo> kv in mySystems)
             {
                 try
@@ -357,6 +358,7 @@ namespace gov.compass.broker
         /// <param name="message"></param>
         public void Send(string from,string toSystem,string message)
         {
+            lock (mySystemsSyncRoot)
             foreach (KeyValuePair<string, SystemInfo> kv in mySystems)
             {
                 try

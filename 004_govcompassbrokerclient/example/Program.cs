@@ -8,8 +8,9 @@ namespace gov.compass.broker.client.example
 {
     /// <summary>
     /// The client library's example: BrokerExample.exe NAME [NODE | FILE]... connects as the
-    /// system NAME, subscribes to each node given and prints each message that arrives; each file
-    /// given is published as the BrokerMessage it holds. It runs until it is stopped.
+    /// system NAME with the broker's password from BROKER_PASSWORD, subscribes to each node given
+    /// and prints each message that arrives; each file given is published as the BrokerMessage it
+    /// holds. It runs until it is stopped.
     /// </summary>
     static class Program
     {
@@ -19,7 +20,7 @@ namespace gov.compass.broker.client.example
 
             BrokerConnectionManager bcm = BrokerConnectionManager.GetInstance();
             bcm.MessageReceived += new BrokerMessageReceivedEvent(bcm_MessageReceived);
-            bcm.Connect(args[0], "");
+            bcm.Connect(args[0], Environment.GetEnvironmentVariable("BROKER_PASSWORD"));
             Console.WriteLine("Connected as " + bcm.SystemName);
 
             for (int i = 1; i < args.Length; i++)

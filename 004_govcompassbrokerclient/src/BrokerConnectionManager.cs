@@ -79,8 +79,8 @@ namespace gov.compass.broker.client
 
         /// <summary>
         /// Connects and logs in as the named system, replacing any earlier connection. The broker
-        /// checks a digest of the stream id and the name, so the password is not sent. Returns
-        /// once the broker accepted the system and throws where it refused.
+        /// checks a digest of the stream id, the name and its password, so the password is not
+        /// sent. Returns once the broker accepted the system and throws where it refused.
         /// </summary>
         public void Connect(string name, string password)
         {
@@ -104,7 +104,7 @@ namespace gov.compass.broker.client
             Element header = Request(null, "<?xml version='1.0'?><stream:stream to='broker.compass.gov' xmlns='jabber:client' xmlns:stream='http://etherx.jabber.org/streams'>");
 
             SHA1 sha1 = SHA1.Create();
-            byte[] hash = sha1.ComputeHash(Encoding.UTF8.GetBytes(header.GetAttribute("id") + name.ToLower() + name.Length));
+            byte[] hash = sha1.ComputeHash(Encoding.UTF8.GetBytes(header.GetAttribute("id") + name.ToLower() + name.Length + password));
             string digest = BitConverter.ToString(hash).Replace("-", "").ToLower();
             Element answer = Request("auth", "<iq type='set' id='auth'><query xmlns='jabber:iq:auth'><username>" + SecurityElement.Escape(name) +
                 "</username><digest>" + digest + "</digest><resource>app</resource></query></iq>");

@@ -16,8 +16,7 @@ namespace Kjs.AppLife.Update
     [Flags]
     public enum ApplyUpdateOptions
     {
-        SendSignalRenameBeforeStartingNewApp = 1,
-        SignalTextEditorToRestart = 2
+        SendSignalRenameBeforeStartingNewApp = 1
     }
 }
 

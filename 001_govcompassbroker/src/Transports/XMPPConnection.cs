@@ -34,10 +34,11 @@ namespace gov.compass.broker.Transports
             myStreamParser.OnStreamElement += new StreamHandler(streamParser_OnStreamElement);
         }
 
-        public XMPPConnection(Socket sock)
+        public XMPPConnection(Socket sock, string password)
             : this()
         {
             mySocket = sock;
+            mySystemPassword = password;
         }
 
         public void StartConnection()
@@ -71,11 +72,8 @@ namespace gov.compass.broker.Transports
                     if (mySocket != null && mySocket.Connected)
                     {
                         mySocket.Shutdown(SocketShutdown.Both);
-                        if (mySocket.Connected)
-                        {
-                            mySocket.Close();
-                        }
                     }
+                    mySocket.Close();
                     FireOnDisconnect();
                 }
             }
@@ -135,7 +133,8 @@ namespace gov.compass.broker.Transports
             {
                 if (e.GetType() != typeof(Presence))
                 {
-                    if (e.GetType() == typeof(Message))
+                    // Messages are forwarded only once the system has logged in.
+                    if (e.GetType() == typeof(Message) && mySystemName != null)
                     {
                         Message m = e as Message;
                         FireOnMessage(m.To.User, m.ToString());
@@ -181,13 +180,14 @@ namespace gov.compass.broker.Transports
                     case IqType.set:
                         iq.SwitchDirection();
 
-                        mySystemName = authenticationElement.Username;
+                        // The name is kept only once the digest is checked.
+                        string systemName = authenticationElement.Username;
                         try
                         {
                             string myDigest;
                             string calcDigest;
                             myDigest = iq.Query.SelectSingleElement("digest").Value;
-                            calcDigest = SessionId + mySystemName.ToLower() + mySystemName.Length;
+                            calcDigest = SessionId + systemName.ToLower() + systemName.Length + mySystemPassword;
                             System.Security.Cryptography.SHA1 sha1 = System.Security.Cryptography.SHA1.Create();
                             byte[] u8calcDigest = System.Text.Encoding.UTF8.GetBytes(calcDigest);
                             byte[] sha1Digest = sha1.ComputeHash(u8calcDigest);
@@ -195,7 +195,7 @@ namespace gov.compass.broker.Transports
                             calcDigest = calcDigest.ToLower();
                             if (calcDigest != myDigest)
                             {
-                                myLog.Error("Authenticaton failed for:" + mySystemName);
+                                myLog.Error("Authenticaton failed for:" + systemName);
                                 IQ error = new IQ(IqType.error);
                                 error.Id = iq.Id;
                                 error.To = iq.From;
@@ -212,6 +212,7 @@ namespace gov.compass.broker.Transports
                             return;
                         }
 
+                        mySystemName = systemName;
                         iq.Type = IqType.result;
                         iq.Query = null;
                         Send(iq);
@@ -225,7 +226,7 @@ namespace gov.compass.broker.Transports
                 if (c.NodeType == NodeType.Element)
                 {
                     Element el = (Element)c;
-                    if (el.TagName == "pubsub")
+                    if (el.TagName == "pubsub" && mySystemName != null)
                     {
                         FireOnMessage(iq.To.User, iq.ToString());
                     }

@@ -28,6 +28,11 @@ namespace gov.compass.broker.transports
         /// </summary>
         private ManualResetEvent mySocketOpenedEvent;
         private int myPort;
+        /// <summary>
+        /// The broker's password, from the Password value beside the port; each connection checks
+        /// the login digest against it.
+        /// </summary>
+        private string myPassword;
 
         public XMPPTransport(BrokerManager brokerManager)
             : base(brokerManager)
@@ -36,8 +41,9 @@ namespace gov.compass.broker.transports
 
             //Determine the port to bind to
             Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\CoMPASS\\Broker");
-            object oPort = key.GetValue("Port");
-            key.Close();
+            object oPort = key == null ? null : key.GetValue("Port");
+            myPassword = key == null ? null : Convert.ToString(key.GetValue("Password"));
+            if (key != null) key.Close();
 
             if (oPort == null)
             {
@@ -139,7 +145,7 @@ namespace gov.compass.broker.transports
                 mySocketOpenedEvent.Set();
                 // After Dispose closes the socket this throws and is only logged.
                 Socket clientSocket = myListenSocket.EndAccept(ar);
-                XMPPConnection con = new XMPPConnection(clientSocket);
+                XMPPConnection con = new XMPPConnection(clientSocket, myPassword);
                 con.OnConnect += (con_OnConnect);
                 con.OnMessage += (con_OnMessage);
                 con.OnDisconnect += (con_OnDisconnect);
@@ -209,6 +215,8 @@ namespace gov.compass.broker.transports
                 {
                     if (myConnections.ContainsKey(systemName))
                     {
+                        // The close of a connection that a reconnect replaced leaves the newer one.
+                        if (myConnections[systemName] != connection) return;
                         myConnections.Remove(systemName);
                     }
                     else
@@ -230,9 +238,7 @@ namespace gov.compass.broker.transports
         public override void Send(string fromSystemName, string toSystemName, string message)
         {
             XMPPConnection con = null;
-            // Locks the dictionary itself, not myConnectionsSyncRoot, so this does not exclude the
-            // connect and disconnect handlers.
-            lock (myConnections)
+            lock (myConnectionsSyncRoot)
             {
                 // The name is not lowercased here, so callers must pass it in the lowercase form
                 // used as the key.

@@ -258,7 +258,7 @@ namespace gov.compass.broker.engine
         
         private void ProcessMessage(string fromSystem, XmlNode parentNode)
         {
-            if (parentNode.HasChildNodes == false && parentNode.ChildNodes[0].Name != "BrokerMessage")
+            if (parentNode.HasChildNodes == false || parentNode.ChildNodes[0].Name != "BrokerMessage")
             {
                 myLog.Error("Error processing message");
                 IQ errorIQ = new IQ(IqType.error, new Jid(BROKER_FROM_JID + BrokerManager.COMPASS_BROKER_DOMAIN_AT),
@@ -315,7 +315,8 @@ namespace gov.compass.broker.engine
 
             // Second, we resend it
             string service = parentNode.ChildNodes[0].ChildNodes[1].LocalName;
-            string text = "<event xmlns='http://jabber.org/protocol/pubsub#event'><items node='" + myBrokerServices[service].BrokerNode.NodeName + "'><item>";
+            // An unknown service is looked up only in ProcessService, which answers it.
+            string text = "<event xmlns='http://jabber.org/protocol/pubsub#event'><items node='" + (myBrokerServices.ContainsKey(service) ? myBrokerServices[service].BrokerNode.NodeName : "") + "'><item>";
             text += parentNode.InnerXml;
             text += "</item></items></event>";
 
@@ -348,6 +349,7 @@ namespace gov.compass.broker.engine
                 return;
             }
                 
+            lock (myBrokerServices[serviceName].BrokerNode.syncroot)
             foreach (string system in myBrokerServices[serviceName].BrokerNode.Subscriptions )
             {
                 BrokerManager.GetInstance().Send(BROKER_FROM_JID, system, text);

@@ -153,7 +153,7 @@ namespace gov.compass.broker.updater
                 }
 
                 myLog.Debug("Starting update apply");
-                bool applyStatus = myUpdateController.ApplyUpdate(ApplyUpdateOptions.SendSignalRenameBeforeStartingNewApp | ApplyUpdateOptions.SignalTextEditorToRestart);
+                bool applyStatus = myUpdateController.ApplyUpdate(ApplyUpdateOptions.SendSignalRenameBeforeStartingNewApp);
 
                 myLog.Debug("Apply retured:" + applyStatus);
             }

@@ -123,8 +123,11 @@ namespace gov.compass.broker.manager
 					return;
 				}
 
-				//If it is installed, connect.
-				bcm.Connect("CompassManager", "<broker-password>");
+				XmlDocument xD = new XmlDocument();
+				xD.Load(myConfigLocation);
+
+				//If it is installed, connect with the broker's password from the settings.
+				bcm.Connect("CompassManager", xD.SelectSingleNode("/settings/BrokerPassword").InnerText);
 
 				//Subscribe to nodes
 				bcm.SubscribeToNode("/compass/barcode");
@@ -133,9 +136,6 @@ namespace gov.compass.broker.manager
 				// Handler is attached after subscribing, so messages arriving in between have no
 				// handler here.
 				bcm.MessageReceived += new BrokerMessageReceivedEvent(myManager_MessageReceived);
-
-				XmlDocument xD = new XmlDocument();
-				xD.Load(myConfigLocation);
 
 				// Exact, case-sensitive match: "true" or "TRUE" leaves GPS off. A missing node
 				// makes SelectSingleNode return null and throws, which aborts the rest of
