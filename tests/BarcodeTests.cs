@@ -32,19 +32,27 @@ namespace CompassTests
         }
 
         /// <summary>
-        /// Publishes a BarcodeRequest, waits until the manager's barcode processor took it from
-        /// its queue, then does what ScannerPort_DataReceived does with the port's text: hands it
-        /// to retBarcodeInfo and ends the scan.
+        /// Publishes a BarcodeRequest and waits until the manager's barcode processor took it from
+        /// its queue.
         /// </summary>
-        private static void Scan(string kind, string id, string barcode)
+        private static void Request(string kind, string id)
         {
-            BarcodeProcessor processor = BarcodeProcessor.GetInstance();
             using (XmppClient p = XmppClient.LoggedIn("m6p"))
             {
                 p.Publish(Env.Message("BarcodeRequest", "<ScanType>" + kind + "</ScanType><RequestId>" + id + "</RequestId>"));
             }
             FieldInfo current = typeof(BarcodeProcessor).GetField("myCurrentMessage", Hidden);
-            Assert.True(Env.WaitUntil(() => (current.GetValue(processor) as string ?? "").Contains(id), 10));
+            Assert.True(Env.WaitUntil(() => (current.GetValue(BarcodeProcessor.GetInstance()) as string ?? "").Contains(id), 10));
+        }
+
+        /// <summary>
+        /// Requests a scan, then does what ScannerPort_DataReceived does with the port's text:
+        /// hands it to retBarcodeInfo and ends the scan.
+        /// </summary>
+        private static void Scan(string kind, string id, string barcode)
+        {
+            BarcodeProcessor processor = BarcodeProcessor.GetInstance();
+            Request(kind, id);
             try
             {
                 ((BarcodeProcessor.delBarcodeInfo)typeof(BarcodeProcessor).GetField("retBarcodeInfoEvent", Hidden).GetValue(processor))(barcode);
@@ -82,6 +90,12 @@ namespace CompassTests
                 Assert.Equal("U", dl.LicenseInformation.MiddleNameTruncation);
                 Assert.False(dl.LicenseInformation.Under21);
             }
+
+            // Where the scanner's port does not open, the scan ends with its error and the next
+            // request is taken in turn.
+            Request("Person", "m6-1b");
+            Request("Person", "m6-1c");
+            Assert.True(myFixture.ManagerLogged("Unable to start the scanner on COM9"));
         }
 
         [Fact]

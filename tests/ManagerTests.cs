@@ -19,6 +19,8 @@ namespace CompassTests
         private const string RMC = "$GPRMC,161229.487,A,3723.2475,N,12158.3416,W,0.13,309.62,120598,,*10\r\n";
         private const string GSA = "$GPGSA,A,3,04,05,,09,12,,,24,,,,,2.5,1.3,2.1*39\r\n";
         private const string VTG = "$GPVTG,054.7,T,034.4,M,005.5,N,010.2,K*48\r\n";
+        private const string GGA_NO_FIX = "$GPGGA,232413.00,,,,,0,00,,,M,,M,,*66\r\n";
+        private const string RMC_VOID = "$GPRMC,161230.000,V,,,,,,,120598,,*10\r\n";
 
         private readonly CompassFixture myFixture;
 
@@ -56,13 +58,13 @@ namespace CompassTests
             public readonly Child Manager;
             private readonly string mySettings = File.ReadAllText(CompassFixture.SettingsPath);
 
-            public ManagerRun(string settings, string workDir)
+            public ManagerRun(string settings, string workDir, string lang = null)
             {
                 string registry = Env.Registry(BrokerPort);
                 Broker = new Child("broker.exe", "noservice", registry);
                 Assert.True(Env.WaitUntil(() => Env.Listening(BrokerPort), 20), Broker.Output);
                 File.WriteAllText(CompassFixture.SettingsPath, settings);
-                Manager = new Child("CompassManager.exe", "noservice", registry, workDir);
+                Manager = new Child("CompassManager.exe", "noservice", registry, workDir, lang);
             }
 
             public void Dispose()
@@ -114,7 +116,10 @@ namespace CompassTests
                 Assert.EndsWith("T16:12:29", Text(rmc, "GPSTime"));
                 Assert.Null(Text(rmc, "FixType"));
 
-                Env.SendUdp(myFixture.GpsPort, GSA);
+                // A GGA without a fix leaves the RMC's position; a void RMC and a GSA give none.
+                Env.SendUdp(myFixture.GpsPort, GGA_NO_FIX + RMC);
+                Assert.Equal(37.387458, Number(s.NextEvent("/compass/gps", 10), "Latitude"), 4);
+                Env.SendUdp(myFixture.GpsPort, GSA + RMC_VOID);
                 Assert.Null(s.NextEvent("/compass/gps", 3));
             }
         }
@@ -126,7 +131,8 @@ namespace CompassTests
             using (new Child("socat", "pty,raw,echo=0,link=COM7 pty,raw,echo=0,link=gps-feed", null, dir, false))
             {
                 Assert.True(Env.WaitUntil(() => File.Exists(Path.Combine(dir, "gps-feed")), 10));
-                using (ManagerRun run = new ManagerRun(Env.Settings("Serial", 7, "", false), dir))
+                // In a German locale, whose decimal separator is a comma.
+                using (ManagerRun run = new ManagerRun(Env.Settings("Serial", 7, "", false), dir, "de_DE.UTF-8"))
                 {
                     Assert.True(run.Manager.WaitFor("Activating Serial"), run.Manager.Output);
                     using (XmppClient s = XmppClient.LoggedIn("m3s", run.BrokerPort))
@@ -139,7 +145,8 @@ namespace CompassTests
                         Element position = s.NextEvent("/compass/gps", 10);
                         Assert.NotNull(position);
                         Assert.Equal(38.757298, Number(position, "Latitude"), 4);
-                        Assert.True(run.Manager.WaitFor("38.757"), run.Manager.Output);
+                        Assert.Equal(775.59, Number(position, "Elevation"), 1);
+                        Assert.True(run.Manager.WaitFor("38,757"), run.Manager.Output);
                     }
                 }
             }
@@ -162,11 +169,13 @@ namespace CompassTests
         [Fact]
         public void The_monitor_restarts_a_silent_GPS()
         {
-            using (ManagerRun run = new ManagerRun(Env.Settings("Airlink", Env.FreePort(), "1", false), null))
+            using (ManagerRun run = new ManagerRun(Env.Settings("Airlink", Env.FreePort(), "5", false), null))
             {
                 Assert.True(run.Manager.WaitFor("GPS Monitor timer elapsed.  Restarting GPS", 30), run.Manager.Output);
                 Assert.True(run.Manager.WaitFor("GPS restart complete", 60), run.Manager.Output);
                 Assert.Equal(2, Regex.Matches(run.Manager.Output, "Activating Airlink").Count);
+                // The restarted GPS gets the first tick and a whole interval before the next restart.
+                Assert.False(Env.WaitUntil(() => Regex.Matches(run.Manager.Output, "timer elapsed").Count > 1, 12), run.Manager.Output);
             }
         }
 

@@ -3,6 +3,7 @@ using gov.compass.broker.client.Messages;
 using gov.compass.broker.manager.Processors;
 using NLog;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Xml;
@@ -206,15 +207,15 @@ namespace gov.compass.broker.manager
 					message.FixType = (FixType)Enum.Parse(typeof(FixType), e.FixType);
 				message.GPSTime = e.GPSTime;
 				message.Point = new Point();
-				// Numbers are turned to text with the current culture, so a comma decimal
-				// separator can appear in the message.
-				message.Point.Elevation = e.Elevation.ToString();
-				message.Point.Latitude = e.Latitude.ToString();
-				message.Point.Longitude = e.Longitude.ToString();
+				// Numbers are turned to text with the invariant culture, so the decimal separator
+				// is always a dot.
+				message.Point.Elevation = e.Elevation.ToString(CultureInfo.InvariantCulture);
+				message.Point.Latitude = e.Latitude.ToString(CultureInfo.InvariantCulture);
+				message.Point.Longitude = e.Longitude.ToString(CultureInfo.InvariantCulture);
 				message.Satellites = e.Satellites.ToString();
 				if (e.Speed.HasValue)
 				{
-					message.Speed = e.Speed.ToString();
+					message.Speed = e.Speed.Value.ToString(CultureInfo.InvariantCulture);
 				}
 
 				BrokerConnectionManager.GetInstance().SendBrokerMessage(message);

@@ -20,8 +20,7 @@ namespace gov.compass.broker.manager.Processors
 		public delegate void BarcodeScannedEventHandler(object sender, BarcodeScannedEventArgs e);
 		
 		/// <summary>
-		/// Static and manual-reset: once Set it stays signalled and is never Reset here, so later
-		/// ScanData calls do not wait.
+		/// Static and manual-reset: ScanData resets it before each scan and waits until it is Set.
 		/// </summary>
 		static ManualResetEvent myEvent = new ManualResetEvent(false);
 
@@ -45,11 +44,12 @@ namespace gov.compass.broker.manager.Processors
 
 		/// <summary>
 		/// Opens the scanner port, sends the activate command, then blocks until a scan completes
-		/// and myEvent is set.
+		/// or the port fails, and myEvent is set.
 		/// </summary>
 		public void ScanData(int PortNumber)
 		{
 			BarcodeString = null;
+			myEvent.Reset();
 
 			OpenPort(PortNumber);
 
@@ -70,8 +70,8 @@ namespace gov.compass.broker.manager.Processors
 
 			ScannerPort.PortName = "COM" + PortNumber.ToString();
 
-			// Open, discard and activate failures are all ignored, so ScanData can then wait on
-			// myEvent with no scan coming.
+			// Open, discard and activate failures are logged and end the scan, so ScanData does
+			// not wait on myEvent with no scan coming.
 			try
 			{
 				ScannerPort.Open();
@@ -80,8 +80,10 @@ namespace gov.compass.broker.manager.Processors
 
 				ActivateScanner();
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				myLog.ErrorException("Unable to start the scanner on " + ScannerPort.PortName, ex);
+				myEvent.Set();
 			}
 
 
@@ -143,8 +145,9 @@ namespace gov.compass.broker.manager.Processors
 				if (retBarcodeInfoEvent != null)  //the data is done. 
 					retBarcodeInfoEvent(BarcodeString);
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				myLog.ErrorException("Error processing scanned data", ex);
 			}
 			finally
 			{
@@ -216,23 +219,25 @@ namespace gov.compass.broker.manager.Processors
 		#region IProcessor
 		/// <summary>
 		/// Busy loop with no wait: it spins on the lock while myQueueThreadLoop is true. ScanData
-		/// runs while the lock is held, so ProcessMessage blocks until the scan finishes.
+		/// runs after the lock is released, so ProcessMessage does not wait for the scan.
 		/// </summary>
 		private void Run()
 		{
 			while (myQueueThreadLoop)
 			{
+				bool scan = false;
 				lock (myQueueSyncRoot)
 				{
 					// myCurrentMessage is set only here, and read by BarcodeScanned.
 					if (myMessageQueue.Count > 0)
 					{
 						myCurrentMessage = myMessageQueue.Dequeue();
-						if (myCurrentMessage != null)
-						{
-							ScanData(myPortNumber);	
-						}
+						scan = myCurrentMessage != null;
 					}
+				}
+				if (scan)
+				{
+					ScanData(myPortNumber);	
 				}
 			}
 		}
@@ -269,13 +274,14 @@ namespace gov.compass.broker.manager.Processors
 		}
 
 		/// <summary>
-		/// Only clears the loop flag; an open port or a ScanData blocked on myEvent are left as
-		/// they are.
+		/// Clears the loop flag, closes the port and releases a ScanData blocked on myEvent.
 		/// </summary>
 		public void Shutdown()
 		{
 			//stop the queue
 			myQueueThreadLoop = false;
+			ClosePort(myPortNumber);
+			myEvent.Set();
 		}
 		
 		#endregion

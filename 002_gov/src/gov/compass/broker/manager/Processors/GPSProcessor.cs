@@ -185,6 +185,9 @@ namespace gov.compass.broker.manager.Processors
                     {
                         myLog.Warn("GPS Monitor timer elapsed.  Restarting GPS");
                         Shutdown();
+                        // The restarted GPS gets a full interval again, counted from the new
+                        // timer's first tick.
+                        myLastDateReceived = null;
                         myLog.Debug("Sleeping");
                         // Pause between stopping and restarting for 30 seconds; the lock flag
                         // makes ticks during the pause return at once.
@@ -226,7 +229,7 @@ namespace gov.compass.broker.manager.Processors
             args.Latitude = Latitude == null ? 0 : Latitude.Value;
             args.Longitude = Longitude == null ? 0 : Longitude.Value;
             args.Elevation = elevation == null ? 0 : elevation.Value;
-            args.Bearing = bearing.ToString();
+            args.Bearing = bearing.ToString(System.Globalization.CultureInfo.InvariantCulture);
             args.Satellites = satellites == null ? 0 : satellites.Value;
             args.FixType = fixtype;
             if (gpstime != null) {

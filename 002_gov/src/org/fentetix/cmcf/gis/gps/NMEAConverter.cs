@@ -54,8 +54,8 @@ namespace org.fentetix.cmcf.gis.gps
 							break;
 						}
 
-                        // A GGA line too short to parse becomes a NoPosition placeholder; a later
-                        // GGA line can still replace it.
+                        // A GGA line too short to parse or without a fix becomes a NoPosition
+                        // placeholder; a later GGA line can still replace it.
                         ggaLocation = new Location(0, 0, null);
                         ggaLocation.NoPosition = true;
                     }
@@ -105,8 +105,8 @@ namespace org.fentetix.cmcf.gis.gps
 		#region utility
 
 		/// <summary>
-		/// Parses a GGA sentence; returns null when it has 7 fields or fewer. Elevation is in feet
-		/// when the units field is "M".
+		/// Parses a GGA sentence; returns null when it has 7 fields or fewer or its quality is 0 (no
+		/// fix). Elevation is in feet when the units field is "M".
 		/// </summary>
 		protected static Location parseGGALine(string line)
 		{
@@ -116,7 +116,7 @@ namespace org.fentetix.cmcf.gis.gps
             string[] info = line.Split(',');
             // Field 7 (satellites) is the highest index needed before building the point; indexes
             // 9 and 10 are read inside a try.
-            if (info.Length > 7)
+            if (info.Length > 7 && info[6] != "0")
             {
                 //parse lat and long
                 string lat = info[2];
@@ -172,7 +172,7 @@ namespace org.fentetix.cmcf.gis.gps
                 {
 
                     // An elevation that fails to parse is 0, not an error.
-                    bool success = double.TryParse(info[9], out elevation);
+                    bool success = double.TryParse(info[9], NumberStyles.Float, CultureInfo.InvariantCulture, out elevation);
                     if (!success)
                         elevation = 0;
 
@@ -220,7 +220,7 @@ namespace org.fentetix.cmcf.gis.gps
 
 		/// <summary>
 		/// Parses an RMC sentence for position, time, speed and bearing; returns null when it has 7
-		/// fields or fewer.
+		/// fields or fewer or its status is not A (void).
 		/// </summary>
 		protected static Location parseRMCLine(string line)
 		{
@@ -229,7 +229,7 @@ namespace org.fentetix.cmcf.gis.gps
             string[] info = line.Split(',');
             // Only 8 fields are checked but info[8] is read below; a shorter line throws and is
             // skipped by the caller.
-            if (info.Length > 7)
+            if (info.Length > 7 && info[2] == "A")
             {
 
                 //parse lat and long
@@ -264,13 +264,13 @@ namespace org.fentetix.cmcf.gis.gps
                 if (info[7] != null && info[7].Trim() != "")
                 {
                     // Knots to miles per hour: 0.13 knots is about 0.15 mph.
-                    double speed = (double.Parse(info[7]) * 1.15077945);
+                    double speed = (double.Parse(info[7], CultureInfo.InvariantCulture) * 1.15077945);
                     point.Speed = speed;
                 }
 
                 if (info[8] != null && info[8].Trim() != "")
                 {
-                    point.Bearing = double.Parse(info[8]);
+                    point.Bearing = double.Parse(info[8], CultureInfo.InvariantCulture);
                 }
 
 				return point;
@@ -293,7 +293,7 @@ namespace org.fentetix.cmcf.gis.gps
                 String min = nemaLatitude.Substring(2);
 
                 int degree = Int32.Parse(deg);
-                float minute = (float.Parse(min) / 60);
+                float minute = (float.Parse(min, CultureInfo.InvariantCulture) / 60);
 
                 if (direction.Equals("S"))
                 {
@@ -324,7 +324,7 @@ namespace org.fentetix.cmcf.gis.gps
 				String min = nemaLongitude.Substring(3);
 
 				int degree = Int32.Parse(deg);
-                float minute = (float.Parse(min) / 60);
+                float minute = (float.Parse(min, CultureInfo.InvariantCulture) / 60);
 
                 if (direction.Equals("W"))
                 {

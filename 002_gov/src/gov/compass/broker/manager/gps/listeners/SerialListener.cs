@@ -21,10 +21,11 @@ namespace gov.compass.broker.manager.gps.listeners
 
         /// <summary>
         /// Construction failures are logged and swallowed, leaving a listener that may have no open
-        /// port and may have a null queue.
+        /// port; the queue is made first, so it is never null.
         /// </summary>
         public SerialListener(string port, int rate):base()
         {
+            myBufferQueue = new Queue<byte[]>();
             try
             {
                 mySerialPort = new SerialPort();
@@ -45,7 +46,6 @@ namespace gov.compass.broker.manager.gps.listeners
                 mySerialPort.StopBits = SerialPort.SerialStopBits.None;
 
                 mySerialPort.Received += new DataEventHandler(mySerialPort_Received);
-                myBufferQueue = new Queue<byte[]>();
 
                 mySerialPort.Open();
             }
