@@ -45,9 +45,10 @@ namespace CompassTests
                     RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\CoMPASS\Broker");
                     key.SetValue("Password", Password);
                     key.Flush();
-                    BrokerManager.GetInstance();
+                    // The log is attached first, so that it holds what the broker's threads log at once.
                     myBrokerLog = new MemoryAppender();
                     ((log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository()).Root.AddAppender(myBrokerLog);
+                    BrokerManager.GetInstance();
                 }
             }
             int port = BrokerPort;
