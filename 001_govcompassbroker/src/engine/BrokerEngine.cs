@@ -315,7 +315,7 @@ namespace gov.compass.broker.engine
 
             // Second, we resend it
             string service = parentNode.ChildNodes[0].ChildNodes[1].LocalName;
-            // An unknown service is looked up only in ProcessService, which answers it.
+            // An unknown service has no node here; ProcessService answers it with an error.
             string text = "<event xmlns='http://jabber.org/protocol/pubsub#event'><items node='" + (myBrokerServices.ContainsKey(service) ? myBrokerServices[service].BrokerNode.NodeName : "") + "'><item>";
             text += parentNode.InnerXml;
             text += "</item></items></event>";

@@ -133,8 +133,8 @@ namespace org.fentetix.cmcf.gis.gps
                 //fix type
                 string nemaFixType = info[6];
                 string fixType;
-                // Maps the GGA quality digit to a short name; 0 or anything unknown gives a null
-                // fix type.
+                // Maps the GGA quality digit to a short name; anything unknown gives a null fix
+                // type (0, no fix, returns null above).
                 switch (nemaFixType)
                 {
                     case "1":
