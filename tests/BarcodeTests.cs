@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using agsXMPP.Xml.Dom;
@@ -96,6 +99,35 @@ namespace CompassTests
             Request("Person", "m6-1b");
             Request("Person", "m6-1c");
             Assert.True(myFixture.ManagerLogged("Unable to start the scanner on COM9"));
+        }
+
+        /// <summary>
+        /// The CPU ticks (utime and stime of /proc) that each thread of this process has taken.
+        /// </summary>
+        private static Dictionary<string, long> ThreadTicks()
+        {
+            return Directory.GetDirectories("/proc/self/task").ToDictionary(Path.GetFileName, task =>
+            {
+                try
+                {
+                    string[] fields = File.ReadAllText(task + "/stat").Split(')')[1].Split(' ');
+                    return long.Parse(fields[12]) + long.Parse(fields[13]);
+                }
+                catch (IOException)
+                {
+                    return 0L;
+                }
+            });
+        }
+
+        [Fact]
+        public void The_queue_thread_waits_while_no_request_is_queued()
+        {
+            Request("Person", "m6-4");
+            Dictionary<string, long> before = ThreadTicks();
+            Thread.Sleep(2000);
+            long most = ThreadTicks().Where(t => before.ContainsKey(t.Key)).Max(t => t.Value - before[t.Key]);
+            Assert.True(most < 100, "A thread took " + most + " ticks of 200 in two seconds");
         }
 
         [Fact]

@@ -218,8 +218,8 @@ namespace gov.compass.broker.manager.Processors
 
 		#region IProcessor
 		/// <summary>
-		/// Busy loop with no wait: it spins on the lock while myQueueThreadLoop is true. ScanData
-		/// runs after the lock is released, so ProcessMessage does not wait for the scan.
+		/// Loops while myQueueThreadLoop is true, waiting on myQueueEvent while the queue is empty.
+		/// ScanData runs after the lock is released, so ProcessMessage does not wait for the scan.
 		/// </summary>
 		private void Run()
 		{
@@ -238,6 +238,10 @@ namespace gov.compass.broker.manager.Processors
 				if (scan)
 				{
 					ScanData(myPortNumber);	
+				}
+				else
+				{
+					myQueueEvent.WaitOne(800);
 				}
 			}
 		}
@@ -296,6 +300,7 @@ namespace gov.compass.broker.manager.Processors
 			lock (myQueueSyncRoot)
 			{
 				myMessageQueue.Enqueue(message);
+				myQueueEvent.Set();
 			}
 		}
 
