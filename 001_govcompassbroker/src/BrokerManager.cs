@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using gov.compass.broker.Transports;
-using gov.compass.broker.transports;
 using gov.compass.broker.engine;
 using System.Threading;
 using System.Diagnostics;

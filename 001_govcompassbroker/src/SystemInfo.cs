@@ -1,6 +1,5 @@
 using gov.compass.broker.Transports;
 using System.Net.Sockets;
-using gov.compass.broker.transports;
 
 namespace gov.compass.broker
 {

@@ -7,7 +7,7 @@ using System.Net;
 
 using agsXMPP;
 
-namespace gov.compass.broker.transports
+namespace gov.compass.broker.Transports
 {
     /// <summary>
     /// Listens for XMPP connections, then passes it down

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 
-using gov.compass.broker.transports;
 using System.ServiceProcess;
 
 namespace gov.compass.broker.service
