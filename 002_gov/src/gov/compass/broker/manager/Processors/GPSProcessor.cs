@@ -427,7 +427,7 @@ namespace gov.compass.broker.manager.Processors
                             // for airlink, set the enabled status of the replicator
                             // defaults to false anyway
                             rep.IsAirlinkFormat = isAirlink;
-                            myReplicators.Add((BaseReplicator)rep);
+                            myReplicators.Add(rep);
                         }
                         catch (Exception e)
                         {

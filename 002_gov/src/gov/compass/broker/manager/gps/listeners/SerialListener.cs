@@ -124,7 +124,7 @@ namespace gov.compass.broker.manager.gps.listeners
         /// </summary>
         public override bool pollSocket()
         {
-            int bytesInQueue = Convert.ToInt32(myBufferQueue.Count);
+            int bytesInQueue = myBufferQueue.Count;
 
             if (bytesInQueue > 0)
             {
