@@ -248,7 +248,7 @@ namespace gov.compass.broker.engine
             {
                 myLog.Error("Error processing stanza", err);
 
-                IQ errorIQ = new IQ(IqType.error, new Jid("broker@" + BrokerManager.COMPASS_BROKER_DOMAIN),       
+                IQ errorIQ = new IQ(IqType.error, new Jid(BROKER_FROM_JID + BrokerManager.COMPASS_BROKER_DOMAIN_AT),       
                     new Jid(transportMessage.FromSystemName + BrokerManager.COMPASS_BROKER_DOMAIN_AT));   
                                     
                 errorIQ.Error = new Error(ErrorCode.RemoteServerError);
