@@ -96,7 +96,7 @@ namespace gov.compass.broker.Transports
         {
             try
             {
-                int bytesSent = mySocket.EndSend(ar);
+                mySocket.EndSend(ar);
             }
             catch (Exception err)
             {

@@ -65,10 +65,9 @@ namespace gov.compass.broker.updater
                 {
                     try
                     {
-                        string vers = "0.0.0.1";
                         // The whole file text goes to Version; surrounding whitespace or a bad
                         // format throws, is logged, and the fallback stays.
-                        vers = System.IO.File.ReadAllText(BrokerManager.EXEDirectory + "\\version.dat");
+                        string vers = System.IO.File.ReadAllText(BrokerManager.EXEDirectory + "\\version.dat");
                         v = new Version(vers);
 
                     }

@@ -10,7 +10,7 @@ namespace gov.compass.broker.manager
         {
             // With "noservice" on the command line it runs in the console instead of under the
             // service controller.
-            if ((Environment.GetCommandLineArgs()).Contains("noservice"))
+            if (Environment.GetCommandLineArgs().Contains("noservice"))
             {
                 Console.WriteLine("Starting");
                 CompassProcessManager.Instance.Start();

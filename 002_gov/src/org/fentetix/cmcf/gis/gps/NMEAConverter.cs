@@ -43,8 +43,7 @@ namespace org.fentetix.cmcf.gis.gps
 				{
 					if (lines[i].StartsWith("GPGGA"))
 					{
-                        string l = lines[i];
-                        Location myLocation = parseGGALine(l);
+                        Location myLocation = parseGGALine(lines[i]);
                         if (myLocation != null)
 						{
 							// The first GGA line that parses ends the scan, so RMC lines after it
@@ -62,8 +61,7 @@ namespace org.fentetix.cmcf.gis.gps
 					
 					if (lines[i].StartsWith("GPRMC"))
 					{
-						string l = lines[i];
-						Location myLocation = parseRMCLine(l);
+						Location myLocation = parseRMCLine(lines[i]);
 						if (myLocation != null)
 						{
 							rmcLocation = myLocation;
@@ -138,28 +136,28 @@ namespace org.fentetix.cmcf.gis.gps
                 switch (nemaFixType)
                 {
                     case "1":
-                        fixType = ("sps");
+                        fixType = "sps";
                         break;
                     case "2":
-                        fixType = ("dgps");
+                        fixType = "dgps";
                         break;
                     case "3":
-                        fixType = ("pps");
+                        fixType = "pps";
                         break;
                     case "4":
-                        fixType = ("rtk");
+                        fixType = "rtk";
                         break;
                     case "5":
-                        fixType = ("frtk");
+                        fixType = "frtk";
                         break;
                     case "6":
-                        fixType = ("est");
+                        fixType = "est";
                         break;
                     case "7":
-                        fixType = ("manual");
+                        fixType = "manual";
                         break;
                     case "8":
-                        fixType = ("sim");
+                        fixType = "sim";
                         break;
                     default:
                         fixType = null;
@@ -237,8 +235,6 @@ namespace org.fentetix.cmcf.gis.gps
                 string latH = info[4];
                 string lon = info[5];
                 string lonH = info[6];
-                //satellites
-                string satellites = info[7];
 
                 //make these floats as well
                 float latitude = parseLatitude(lat, latH);
