@@ -124,9 +124,9 @@ namespace gov.compass.broker.manager.gps.listeners
         /// </summary>
         public override bool pollSocket()
         {
-            int bytesInQueue = myBufferQueue.Count;
+            int chunksInQueue = myBufferQueue.Count;
 
-            if (bytesInQueue > 0)
+            if (chunksInQueue > 0)
             {
                 return true;
             }
