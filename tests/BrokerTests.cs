@@ -79,10 +79,19 @@ namespace CompassTests
         public void Relays_to_a_connected_system_and_drops_a_message_to_an_unknown_one()
         {
             using (XmppClient a = XmppClient.LoggedIn("b3a"))
-            using (XmppClient b = XmppClient.LoggedIn("B3B"))
             {
-                a.Send("<message to='b3b@broker.compass.gov'><body>hello b</body></message>");
-                Element m = b.Next(e => e is Message);
+                // A message sent as soon as a system's login is answered reaches it, even where the
+                // broker is slow to take the system in.
+                Element m = null;
+                Env.WithBrokerDelayedAt("Connected:b3b", () =>
+                {
+                    using (XmppClient b = XmppClient.LoggedIn("B3B"))
+                    {
+                        a.Send("<message to='b3b@broker.compass.gov'><body>hello b</body></message>");
+                        m = b.Next(e => e is Message);
+                    }
+                });
+                Assert.NotNull(m);
                 Assert.Equal("b3a@broker.compass.gov/app", m.GetAttribute("from"));
                 Assert.Equal("hello b", m.SelectSingleElement("body").Value);
 

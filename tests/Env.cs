@@ -86,6 +86,35 @@ namespace CompassTests
             return WaitUntil(() => myBrokerLog.GetEvents().Any(e => e.RenderedMessage.Contains(text)), seconds);
         }
 
+        /// <summary>
+        /// Runs the action while the broker's thread that logs a line holding the text is held up
+        /// for a second there, as on a busy machine.
+        /// </summary>
+        public static void WithBrokerDelayedAt(string text, Action action)
+        {
+            DelayAppender delay = new DelayAppender { Text = text };
+            log4net.Repository.Hierarchy.Logger root = ((log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository()).Root;
+            root.AddAppender(delay);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                root.RemoveAppender(delay);
+            }
+        }
+
+        private class DelayAppender : AppenderSkeleton
+        {
+            public string Text;
+
+            protected override void Append(log4net.Core.LoggingEvent e)
+            {
+                if (e.RenderedMessage.Contains(Text)) Thread.Sleep(1000);
+            }
+        }
+
         public static bool WaitUntil(Func<bool> condition, int seconds)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);

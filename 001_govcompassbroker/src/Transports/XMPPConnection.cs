@@ -213,10 +213,12 @@ namespace gov.compass.broker.Transports
                         }
 
                         mySystemName = systemName;
+                        // The system is taken in before its login is answered, so what is sent to
+                        // it at once is not dropped.
+                        FireOnConnect();
                         iq.Type = IqType.result;
                         iq.Query = null;
                         Send(iq);
-                        FireOnConnect();
                         break;
                 }
             }
